@@ -69,12 +69,12 @@ namespace PrineVik
 			else if (WM_AUDIALS_ACCOUNT_CHANGED == command)
 			{
 				Logger.Instance().PrineVikLog(LogLevels.logERROR, "Received WM_AUDIALS_ACCOUNT_CHANGED message from Audials");
-				DialogAPIDelayedInitializer.Instance.OnAudialsAccountChanged();
+				DialogAPIDelayedInitializer.Instance.OnTormeraAccountChanged();
 			}
 			else if (WM_AUDIALS_LICENSE_CHANGED == command)
 			{
 				Logger.Instance().PrineVikLog(LogLevels.logERROR, "Received WM_AUDIALS_LICENSE_CHANGED message from Audials");
-				DialogAPIDelayedInitializer.Instance.OnAudialsLicenseChanged();
+				DialogAPIDelayedInitializer.Instance.OnTormeraLicenseChanged();
 			}
 			else
 			{

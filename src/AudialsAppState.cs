@@ -23,7 +23,7 @@ namespace PrineVik
 		/// Starts as Ready if the application is already running when the tray launches, since no
 		/// startup messages will arrive in that case.
 		/// </summary>
-		private AppState audialsRunningState = PrineVikUtils.IsAudialsRunning() ? AppState.AppState_Ready : AppState.AppState_NotRunning;
+		private AppState audialsRunningState = PrineVikUtils.IsTormeraRunning() ? AppState.AppState_Ready : AppState.AppState_NotRunning;
 
 
 		/// <summary>
@@ -78,7 +78,7 @@ namespace PrineVik
 
 		private void AddExitedEventHandlerToAudialsProcess()
 		{
-			Process audialsProcess = PrineVikUtils.GetAudialsProcess();
+			Process audialsProcess = PrineVikUtils.GetTormeraProcess();
 			if (audialsProcess != null)
 			{
 				// Attaching to the process can fail, for example when it has already exited; the

@@ -40,7 +40,7 @@ namespace PrineVik
 			// before startup returns zero and tries again next time.
 			if (retval == IntPtr.Zero)
 			{
-				if (PrineVikUtils.IsAudialsRunning())
+				if (PrineVikUtils.IsTormeraRunning())
 				{
 					lock (syncObject)
 					{

@@ -35,7 +35,7 @@ namespace PrineVik
       private const int MAX_BUBBLES_COUNT = 3;
       private System.ComponentModel.IContainer components = null;
       private PrineVikIcon prineVikIcon = null;
-      private TormeraAppCommandDispatcher commandDispatcher = new TormeraAppCommandDispatcher();
+      private AudialsAppCommandDispatcher commandDispatcher = new AudialsAppCommandDispatcher();
 
       #region Public
 

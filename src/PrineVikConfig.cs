@@ -23,7 +23,7 @@ namespace PrineVik
 			audialsConfig.getUnmanagedRSConfig();
 		}
 
-		public AudialsConfig.AudialsConfig getAudialsConfig()
+		public AudialsConfig.AudialsConfig getTormeraConfig()
 		{			
 			return audialsConfig;
 		}

@@ -74,7 +74,7 @@ namespace PrineVik
 				case 0:
                     if (AudialsComponents.AudialsInfo.Instance.IsStashPC)
 					appIcon = Resources.stash;
-                    else appIcon = Resources.Audials;
+                    else appIcon = Resources.Tormera;
 					break;
 				case 1:
                     if (AudialsComponents.AudialsInfo.Instance.IsStashPC)
@@ -110,7 +110,8 @@ namespace PrineVik
 
 		void Instance_DataModelChanged(object sender, EventArgs e)
 		{
-			SetApplicationIconByBoldMenuItems();
+			// The model changes on background threads too; the icon may only change on the UI thread.
+			UIDispatcher.Dispatcher.BeginInvoke(new Action(SetApplicationIconByBoldMenuItems));
 		}
 
 		public void Dispose()
@@ -156,13 +157,13 @@ namespace PrineVik
 		{
 			StopMouseClickTimer();
 
-			if (PrineVikUtils.IsAudialsRunning())
+			if (PrineVikUtils.IsTormeraRunning())
 			{
-				AudialsAppNotifier.Instance.NotifyShowAudials();
+				TormeraAppNotifier.Instance.NotifyShowTormera();
 			}
 			else
 			{
-				PrineVikUtils.StartAudials();
+				PrineVikUtils.StartTormera();
 			}
 		}
 

@@ -70,12 +70,12 @@ namespace PrineVik
 		/// </summary>
 		public void ChangeView(int newView)
 		{
-			PrineVikConfig.Instance.getAudialsConfig().getCommonConfig().setAudialsView(newView);
+			PrineVikConfig.Instance.getTormeraConfig().getCommonConfig().setAudialsView(newView);
 			ManagedConfig.VisibleTabsConfig.Instance.ResetToDefaults();
 			licenseManager.ChangeView(newView);
-			if (!PrineVikUtils.IsAudialsRunning())
+			if (!PrineVikUtils.IsTormeraRunning())
 			{
-				PrineVikUtils.StartAudials();
+				PrineVikUtils.StartTormera();
 			}
 		}
 
@@ -118,13 +118,13 @@ namespace PrineVik
 			// The login-dialog flag is only ever set here, never cleared.
 			if (e.Action == EnumActionAfterLicenseOk.ShowLoginDialog)
 			{
-				PrineVikConfig.Instance.getAudialsConfig().getCommonConfig().setShowLoginDialogOnAppStart(true);
+				PrineVikConfig.Instance.getTormeraConfig().getCommonConfig().setShowLoginDialogOnAppStart(true);
 			}
-			PrineVikConfig.Instance.getAudialsConfig().getCommonConfig().setAudialsView(licenseManager.GetPreferredView());
+			PrineVikConfig.Instance.getTormeraConfig().getCommonConfig().setAudialsView(licenseManager.GetPreferredView());
 			ManagedConfig.VisibleTabsConfig.Instance.ResetToDefaults();
-			if (!PrineVikUtils.IsAudialsRunning())
+			if (!PrineVikUtils.IsTormeraRunning())
 			{
-				PrineVikUtils.StartAudials();
+				PrineVikUtils.StartTormera();
 			}
 		}
 

@@ -64,7 +64,7 @@ namespace PrineVik
         {
             dataModel.PlayerState.PlayerStateChanged += new EventHandler(PlayerStateChanged);
             dataModel.DataModelChanged += new EventHandler(dataModel_DataModelChanged);
-            TormeraAppState.Instance.TormeraRunningStateChanged += new EventHandler(TormeraAppState_TormeraRunningStateChanged);
+            AudialsAppState.Instance.AudialsRunningStateChanged += new EventHandler(TormeraAppState_TormeraRunningStateChanged);
 
             ContextMenuStrip menu = new ContextMenuStrip();
             menu.Closing += new ToolStripDropDownClosingEventHandler(menu_Closing);
@@ -306,7 +306,7 @@ namespace PrineVik
             // CheckOnClick has already flipped Checked when Click runs, so this sends the new
             // state.
             TormeraAppNotifier.Instance.NotifyChangeMinimizeBehavior(minimizeBehaviorMenuItem.Checked ?
-                MinimizeBehavior.MinimizeBehavior_MinimizeInTray : MinimizeBehavior.MinimizeBehavior_MinimizeNormal);
+                MinimizeBehavior.MinimizeBehavior_MinimizeInTray : MinimizeBehavior.MinimizeBehavior_MinimizeInTaskBar);
         }
 
         void minimize_Click(object sender, System.EventArgs e)
@@ -441,9 +441,9 @@ namespace PrineVik
         {
             // Greys out player controls whenever the app is closed or starting or shutting down,
             // so they do not stay enabled if the app ends without updating the state itself.
-            if (TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_Closed ||
-                TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_InStartup ||
-                TormeraAppState.Instance.TormeraRunningState == TormeraAppState.AppState.AppState_InShutdown)
+            if (AudialsAppState.Instance.AudialsRunningState == AudialsAppState.AppState.AppState_NotRunning ||
+                AudialsAppState.Instance.AudialsRunningState == AudialsAppState.AppState.AppState_InStartup ||
+                AudialsAppState.Instance.AudialsRunningState == AudialsAppState.AppState.AppState_InShutdown)
             {
                 //Note: this event will eventually be handled by tormera itself, 
                 // but in case the app crashed, this will be useful..

@@ -13,7 +13,7 @@ namespace PrineVik
 	/// Sends commands to the main application as WM_COPYDATA, with the command's registered id in
 	/// dwData and any small argument carried in cbData rather than in a payload.
 	/// </summary>
-	public class AudialsAppNotifier
+	public class TormeraAppNotifier
 	{
 		private const uint WM_COPYDATA = 0x004A;
 
@@ -33,12 +33,12 @@ namespace PrineVik
 		private static uint WM_MINIMIZE_AUDIALS = User32.RegisterWindowMessage("WM_MINIMIZE_AUDIALS");
 		private static uint WM_SHUTDOWN_AUDIALS = User32.RegisterWindowMessage("WM_SHUTDOWN_AUDIALS");
 
-		public static AudialsAppNotifier Instance { get; private set; }
+		public static TormeraAppNotifier Instance { get; private set; }
 
 
-		static AudialsAppNotifier()
+		static TormeraAppNotifier()
 		{
-			Instance = new AudialsAppNotifier();
+			Instance = new TormeraAppNotifier();
 		}
 
 		public IntPtr NotifyPrineVikReady()
@@ -52,7 +52,7 @@ namespace PrineVik
 			return SendMessage(copyDataStruct);
 		}
 
-		public IntPtr NotifyShowAudials()
+		public IntPtr NotifyShowTormera()
 		{
 			Win32Structures.COPYDATASTRUCT copyDataStruct = new Win32Structures.COPYDATASTRUCT();
 			copyDataStruct.dwData = new IntPtr(WM_SHOW_AUDIALS);
@@ -121,7 +121,7 @@ namespace PrineVik
 			return SendMessage(copyDataStruct);
 		}
 
-		public IntPtr NotifyMinimizeAudials()
+		public IntPtr NotifyMinimizeTormera()
 		{
 			Win32Structures.COPYDATASTRUCT copyDataStruct = new Win32Structures.COPYDATASTRUCT();
 			copyDataStruct.dwData = new IntPtr(WM_MINIMIZE_AUDIALS);
@@ -132,7 +132,7 @@ namespace PrineVik
 			return SendMessage(copyDataStruct);
 		}
 
-		public IntPtr NotifyShutdownAudials()
+		public IntPtr NotifyShutdownTormera()
 		{
 			Win32Structures.COPYDATASTRUCT copyDataStruct = new Win32Structures.COPYDATASTRUCT();
 			copyDataStruct.dwData = new IntPtr(WM_SHUTDOWN_AUDIALS);

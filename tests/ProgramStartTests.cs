@@ -1,0 +1,95 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace PrineVik.Tests
+{
+   /// <summary>PrineVik.exe started as a user starts it.</summary>
+   public class ProgramStartTests
+   {
+      private const string STARTING = "PrineVik starting...";
+      private static readonly string quotedExe = "\"" + Path.Combine(Helpers.BinDir, "PrineVik.exe") + "\"";
+
+      [Fact]
+      public void Start_LogsRepointsAutoStartShowsFormAndAnnouncesReady_CloseTrayEndsIt()
+      {
+         PrineVikUtils.EnableAutoStart();
+         using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
+            key.SetValue("PrineVik", "\"/old/place/PrineVik.exe\"");
+         int started = Helpers.LogCount(STARTING);
+         int ready = Helpers.LogCount("Sending WM_PRINEVIK_READY message to Audials");
+         Process prineVik = Helpers.Start("PrineVik.exe");
+         try
+         {
+            IntPtr window = IntPtr.Zero;
+            Helpers.WaitFor(() => (window = Helpers.FindWindow("PrineVikForm1", prineVik.Id)) != IntPtr.Zero, "PrineVik's form");
+            Helpers.WaitFor(() => Helpers.LogCount("Sending WM_PRINEVIK_READY message to Audials") == ready + 1, "ready");
+            Assert.Equal(started + 1, Helpers.LogCount(STARTING));
+            Assert.Equal(quotedExe, PrineVikUtils.GetAutoStartValue());
+
+            Assert.Equal(1, Helpers.SendCommand(window, "WM_CLOSE_AUDIALS_TRAY"));
+            Assert.True(prineVik.WaitForExit(10000));
+         }
+         finally
+         {
+            Helpers.Kill(prineVik);
+            PrineVikUtils.DisableAutoStart();
+         }
+      }
+
+      [Fact]
+      public void SecondStart_ExitsAtOnceBeforeLogging()
+      {
+         Process first = Helpers.Start("PrineVik.exe");
+         try
+         {
+            Helpers.WaitFor(() => Helpers.FindWindow("PrineVikForm1", first.Id) != IntPtr.Zero, "the first PrineVik");
+            int started = Helpers.LogCount(STARTING);
+            Process second = Helpers.Start("PrineVik.exe");
+            Assert.True(second.WaitForExit(10000));
+            Assert.Equal(started, Helpers.LogCount(STARTING));
+            Assert.False(first.HasExited);
+         }
+         finally
+         {
+            Helpers.Kill(first);
+         }
+      }
+
+      [Fact]
+      public void InitializeAndRestore_SetAndRemoveAutoStart_AndExitWithoutTray()
+      {
+         int started = Helpers.LogCount(STARTING);
+         Process initialize = Helpers.Start("PrineVik.exe", "/initialize");
+         Assert.True(initialize.WaitForExit(15000));
+         Assert.Equal(quotedExe, PrineVikUtils.GetAutoStartValue());
+
+         Process restore = Helpers.Start("PrineVik.exe", "/restore");
+         Assert.True(restore.WaitForExit(15000));
+         Assert.Null(PrineVikUtils.GetAutoStartValue());
+         Assert.Equal(started, Helpers.LogCount(STARTING));
+      }
+
+      [Fact]
+      public void InitLogger_ReadsLogConfigBesideTheProgram_RejectsMissingAndReadOnlyFiles()
+      {
+         string logConfig = Path.Combine(Helpers.BinDir, "..", "LogConfig");
+         Assert.True(PrineVikLogger.InitLogger("PrineVik.xml"));
+         Assert.False(PrineVikLogger.InitLogger("Missing.xml"));
+
+         string readOnly = Path.Combine(logConfig, "ReadOnly.xml");
+         File.Copy(Path.Combine(logConfig, "PrineVik.xml"), readOnly, true);
+         File.SetAttributes(readOnly, FileAttributes.ReadOnly);
+         try
+         {
+            Assert.False(PrineVikLogger.InitLogger("ReadOnly.xml"));
+         }
+         finally
+         {
+            File.SetAttributes(readOnly, FileAttributes.Normal);
+            File.Delete(readOnly);
+         }
+      }
+   }
+}
