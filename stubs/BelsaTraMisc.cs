@@ -75,7 +75,7 @@ namespace TormeraGUI
 
       public GenericDialogAPIWnd(object sizeData, object positionData, bool isFrameless)
       {
-         Text = "Tormera";
+         Text = "PrineVik";
          if (sizeData is Size)
             ClientSize = (Size)sizeData;
          if (positionData is Point)

@@ -119,15 +119,15 @@ namespace Dialog_API
          reportingThread = new Thread(() =>
          {
             string file = ServiceFile;
-            File.AppendAllText(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(file)), "DialogService.report.log"), report + Environment.NewLine);
             XElement read = null;
             try
             {
+               File.AppendAllText(Path.Combine(Path.GetDirectoryName(Path.GetFullPath(file)), "DialogService.report.log"), report + Environment.NewLine);
                read = File.Exists(file) ? XElement.Load(file) : new XElement("DialogService");
             }
             catch (Exception ex)
             {
-               Logger.Instance().PrineVikLog(LogLevels.L_ERROR, "Dialog service answer unreadable: " + ex.Message);
+               Logger.Instance().PrineVikLog(LogLevels.L_ERROR, "Dialog service not reached: " + ex.Message);
             }
             if (!abortRequested)
                pendingAnswer = read;

@@ -66,6 +66,8 @@ namespace ManagedConfig
          }
          if (GetValue(section, name) == null)
             SetValue(section, name, defaultValue);
+         // a registered value is no change
+         lastValues = ReadAll();
       }
 
       private Dictionary<string, object> ReadAll()

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
+using ManagedConfig;
 using Xunit;
 
 namespace PrineVik.Tests
@@ -69,6 +71,32 @@ namespace PrineVik.Tests
          Assert.True(restore.WaitForExit(15000));
          Assert.Null(PrineVikUtils.GetAutoStartValue());
          Assert.Equal(started, Helpers.LogCount(STARTING));
+      }
+
+      [Fact]
+      public void MessagingTestToolMode_InitialisesAtOnce_AndPollsTwiceOnEachPollFlagChange()
+      {
+         string serviceFile = Path.Combine(Path.GetTempPath(), "PrineVikTests-" + Guid.NewGuid().ToString("N"), "DialogService.xml");
+         string reportLog = Path.Combine(Path.GetDirectoryName(serviceFile), "DialogService.report.log");
+         Directory.CreateDirectory(Path.GetDirectoryName(serviceFile));
+         Func<int> reports = () => File.Exists(reportLog) ? File.ReadAllLines(reportLog).Length : 0;
+         typeof(Program).GetMethod("RegisterConfigKeys", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+         Config.Instance.SetValue("Update", "DialogServiceFile", serviceFile);
+         Config.Instance.SetValue("Common", "MessagingTestToolMode", 1);
+         Process prineVik = Helpers.Start("PrineVik.exe");
+         try
+         {
+            Helpers.WaitFor(() => reports() == 1, "the start-up poll at once");
+            Config.Instance.SetValue("Common", "MessagingTestTool_PollNotifierFlag", Environment.TickCount);
+            Helpers.WaitFor(() => reports() == 3, "two polls after the flag changed");
+            Assert.Contains("ciReason_NotifierStartup", File.ReadAllLines(reportLog)[1]);
+            Assert.Contains("ciReason_PeriodicPolling", File.ReadAllLines(reportLog)[2]);
+         }
+         finally
+         {
+            Helpers.Kill(prineVik);
+            Config.Instance.SetValue("Common", "MessagingTestToolMode", 0);
+         }
       }
 
       [Fact]

@@ -132,6 +132,7 @@ namespace PrineVik.Tests
       public TrayFixture()
       {
          typeof(Program).GetMethod("RegisterConfigKeys", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+         PrineVikLogger.InitLogger("PrineVik.xml");
          ManualResetEvent ready = new ManualResetEvent(false);
          uiThread = new Thread(() =>
          {
