@@ -233,6 +233,12 @@ namespace BelsaTra.Utils
                   writer.Write("list");
                   writer.Flush();
                   BinaryReader reader = new BinaryReader(client.GetStream());
+                  // a stale announcement whose port another process took over
+                  if (reader.ReadInt32() != pid)
+                  {
+                     File.Delete(file);
+                     continue;
+                  }
                   for (int count = reader.ReadInt32(); count > 0; count--)
                   {
                      long handle = reader.ReadInt64();
@@ -296,6 +302,7 @@ namespace BelsaTra.Utils
                if (reader.ReadString() == "list")
                {
                   List<Form> forms = LocalWindows();
+                  writer.Write(ownPid);
                   writer.Write(forms.Count);
                   foreach (Form form in forms)
                   {
