@@ -149,7 +149,7 @@ namespace ManagedConfig
    {
       public static ActionIDsConfig Instance { get; } = new ActionIDsConfig();
 
-      private ActionIDsConfig() : base("ActionIDs", "ShownActionIDs", "") { }
+      private ActionIDsConfig() : base("ActionIDs") { }
    }
 
    public class ConfigUpdate : ConfigSection

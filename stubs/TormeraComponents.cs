@@ -105,11 +105,9 @@ namespace TormeraComponents.TormeraEvents
 {
    public static class TormeraEventsFacade
    {
-      public static ICommonConfig CommonConfig { get; private set; }
-
+      /// <summary>Plain stand-in: no events are sent anywhere.</summary>
       public static void InitInstance(ICommonConfig commonConfig, bool initAnonymousTormeraEvents)
       {
-         CommonConfig = commonConfig;
       }
    }
 }
@@ -118,11 +116,9 @@ namespace TormeraComponents.TormeraServerAPI
 {
    public static class TormeraServerBaseAPI
    {
-      public static TormeraSessions.ITormeraLoginAccountProvider AccountProvider { get; private set; }
-
+      /// <summary>Plain stand-in: there is no server to talk to.</summary>
       public static void InitializeServerAPI(ITormeraConfig config, TormeraSessions.ITormeraLoginAccountProvider accountProvider)
       {
-         AccountProvider = accountProvider;
       }
    }
 }
@@ -147,12 +143,10 @@ namespace TormeraComponents.TormeraSessions
       {
          Username = username;
          Password = password;
-         IsAnonymous = isAnonymous;
       }
 
       public string Username { get; private set; }
       public string Password { get; private set; }
-      public bool IsAnonymous { get; private set; }
 
       public static string getHashForUUID(string uuid)
       {
