@@ -157,9 +157,11 @@ namespace PrineVik
             if (File.Exists(cmdline))
             {
                string[] args = File.ReadAllText(cmdline).Split('\0');
-               if (!Path.GetFileName(args[0]).StartsWith("mono", StringComparison.Ordinal))
-                  return args[0];
-               return args.FirstOrDefault(arg => arg.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) ?? args[0];
+               string program = args[0];
+               if (Path.GetFileName(program).StartsWith("mono", StringComparison.Ordinal))
+                  program = args.FirstOrDefault(arg => arg.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) ?? program;
+               // a relative path is relative to that process's working directory
+               return Path.Combine("/proc/" + process.Id + "/cwd", program);
             }
             return process.MainModule.FileName;
          }

@@ -25,12 +25,13 @@ namespace PrineVik.Tests
 
       public static Process Start(string exe, params string[] args)
       {
-         ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, exe) + "\" " + string.Join(" ", args));
+         // a path relative to another folder than PrineVik's, as typed in a shell there
+         ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(Path.GetFileName(BinDir), exe) + "\" " + string.Join(" ", args));
          info.UseShellExecute = false;
          info.RedirectStandardInput = true;
          info.RedirectStandardOutput = true;
          info.EnvironmentVariables["MONO_IOMAP"] = "all";
-         info.WorkingDirectory = BinDir;
+         info.WorkingDirectory = Path.GetDirectoryName(BinDir);
          return Process.Start(info);
       }
 
