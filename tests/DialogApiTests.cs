@@ -149,11 +149,12 @@ namespace PrineVik.Tests
          SetPrivate("callCounter", 4);
          SetPrivate("nextPollingInterval", 120000);
          ForcePoll();
-         Assert.Equal(240000, Private<int>("nextPollingInterval"));
+         // the poll is counted after its report is written
+         Helpers.WaitFor(() => Private<int>("nextPollingInterval") == 240000, "the interval to double");
 
          SetPrivate("callCounter", 30);
          ForcePoll();
-         Assert.Equal(31, Private<int>("callCounter"));
+         Helpers.WaitFor(() => Private<int>("callCounter") == 31, "the poll to be counted");
          Assert.Equal(240000, Private<int>("nextPollingInterval"));
 
          InternetStatus.Instance.NoInternetAvailable = true;

@@ -147,7 +147,9 @@ namespace PrineVik.Tests
          uiThread.SetApartmentState(ApartmentState.STA);
          uiThread.IsBackground = true;
          uiThread.Start();
-         ready.WaitOne(20000);
+         // the first WinForms start on a new machine can take long
+         if (!ready.WaitOne(TimeSpan.FromMinutes(5)))
+            throw new TimeoutException("the tray's form was not loaded within 5 minutes");
          Menu = Helpers.Field<NotifyIcon>(Icon, "notifyIcon").ContextMenuStrip;
       }
 
