@@ -235,6 +235,9 @@ namespace Dialog_API
                if (dialog != null)
                   LaunchDialog(dialog);
                break;
+            case "View":
+               licenseManager.ChangeView(int.Parse(target));
+               break;
             case "Link":
                Logger.Instance().PrineVikLog(LogLevels.L_INFO, "Dialog API link: " + target);
                break;

@@ -9,6 +9,7 @@ namespace ManagedInterfaces
       bool IsDemoLicense();
       LicenseError CheckLicense(string license);
       EnumBuyNowButtonStateType AdjustBuyNowStateByLicense(EnumBuyNowButtonStateType currentState);
+      void ChangeView(int newView);
    }
 
    public interface ICommonConfig

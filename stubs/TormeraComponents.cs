@@ -51,6 +51,11 @@ namespace TormeraComponents
       {
          return licenseManager.AdjustBuyNowStateByLicense(currentState);
       }
+
+      public void ChangeView(int newView)
+      {
+         licenseManager.ChangeView(newView);
+      }
    }
 }
 

@@ -7,6 +7,8 @@ using System.Threading;
 using System.Windows.Forms;
 using Dialog_API;
 using ManagedConfig;
+using ManagedInterfaces;
+using RSLicenseManager;
 using TormeraComponents.TormeraNetworking;
 using Xunit;
 
@@ -176,6 +178,40 @@ namespace PrineVik.Tests
          Helpers.WaitFor(() => Reports() > reports, "the licence-change poll", 6000);
          Assert.Contains("ciReason_LicenseChange", File.ReadAllLines(reportLog).Last());
          Assert.Equal(120000, Private<int>("nextPollingInterval"));
+      }
+
+      [Fact]
+      public void ViewActionAndLicenceChange_StoreTheView_ResetTabs_StartTormera()
+      {
+         try
+         {
+            Config.Instance.SetValue("VisibleTabs", "Tabs", "Custom");
+            Poll("<MenuItem text='Radio view' action='view' /><Action uid='view' do='View' target='3' />");
+            tray.Click("Radio view");
+            Assert.Equal(3, CommonConfig.Instance.AudialsView);
+            Assert.Equal("Default", Config.Instance.GetValue("VisibleTabs", "Tabs"));
+            Helpers.WaitFor(PrineVikUtils.IsTormeraRunning, "Tormera to start");
+            Helpers.WaitFor(() => AudialsAppState.Instance.AudialsRunningState == AudialsAppState.AppState.AppState_Ready, "startup");
+            Helpers.Kill(PrineVikUtils.GetTormeraProcess());
+            Helpers.WaitFor(() => !PrineVikUtils.IsTormeraRunning(), "Tormera to end");
+
+            // as the licence manager raises it after a licence was registered
+            Config.Instance.SetValue("VisibleTabs", "Tabs", "Custom");
+            Config.Instance.SetValue("Common", "ShowLoginDialogOnAppStart", 0);
+            RSManagedLicenseManager inner = Helpers.Field<RSManagedLicenseManager>(Private<PrineVikLicenseManager>("licenseManager"), "licenseManager");
+            EventHandler<LicenseChangedEventArgs> licenseChanged = Helpers.Field<EventHandler<LicenseChangedEventArgs>>(inner, "LicenseChanged");
+            licenseChanged(inner, new LicenseChangedEventArgs { Action = EnumActionAfterLicenseOk.ShowLoginDialog });
+            Assert.Equal("1", Config.Instance.GetValue("Common", "ShowLoginDialogOnAppStart").ToString());
+            Assert.Equal("Default", Config.Instance.GetValue("VisibleTabs", "Tabs"));
+            Assert.Equal(3, CommonConfig.Instance.AudialsView);
+            Helpers.WaitFor(PrineVikUtils.IsTormeraRunning, "Tormera to start again");
+         }
+         finally
+         {
+            Helpers.WaitFor(() => AudialsAppState.Instance.AudialsRunningState == AudialsAppState.AppState.AppState_Ready, "startup");
+            Helpers.Kill(PrineVikUtils.GetTormeraProcess());
+            Helpers.WaitFor(() => AudialsAppState.Instance.AudialsRunningState == AudialsAppState.AppState.AppState_NotRunning, "NotRunning");
+         }
       }
    }
 }
