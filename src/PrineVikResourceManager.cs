@@ -20,16 +20,8 @@ namespace PrineVik
 
       public string GetString(string id)
       {
-         CultureInfo culture = null;
-         try
-         {
-            if (!string.IsNullOrEmpty(LanguageSupport.CurrentLanguage))
-               culture = new CultureInfo(LanguageSupport.CurrentLanguage);
-         }
-         catch (CultureNotFoundException)
-         {
-         }
-         return Resources.ResourceManager.GetString(id, culture ?? CultureInfo.InvariantCulture);
+         CultureInfo culture = string.IsNullOrEmpty(LanguageSupport.CurrentLanguage) ? CultureInfo.InvariantCulture : new CultureInfo(LanguageSupport.CurrentLanguage);
+         return Resources.ResourceManager.GetString(id, culture);
       }
    }
 }

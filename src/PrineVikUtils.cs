@@ -60,21 +60,7 @@ namespace PrineVik
 
       public static bool IsWin64(Process process)
       {
-         if (process.Id == Process.GetCurrentProcess().Id)
-            return Environment.Is64BitProcess;
-         try
-         {
-            // ELF class byte of the process's executable: 2 is 64-bit
-            using (FileStream exe = File.OpenRead("/proc/" + process.Id + "/exe"))
-            {
-               exe.Seek(4, SeekOrigin.Begin);
-               return exe.ReadByte() == 2;
-            }
-         }
-         catch (Exception)
-         {
-            return Environment.Is64BitOperatingSystem;
-         }
+         return Environment.Is64BitProcess;
       }
 
       #region Auto-start

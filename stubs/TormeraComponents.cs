@@ -173,8 +173,6 @@ namespace TormeraComponents.TormeraSessions
    {
       public static TormeraSession Instance { get; } = new TormeraSession();
 
-      public ITormeraLoginAccount CurrentAccount { get; private set; }
-
       public void InitializeTormeraSessionInstance(ITormeraConfig config)
       {
       }
@@ -185,15 +183,11 @@ namespace TormeraComponents.TormeraSessions
 
       public void CloseTormeraSessions()
       {
-         CurrentAccount = null;
       }
 
       public bool createSessionForNewAccount(ITormeraLoginAccount account, bool isRetry)
       {
-         if (account == null || string.IsNullOrEmpty(account.Username) || string.IsNullOrEmpty(account.Password))
-            return false;
-         CurrentAccount = account;
-         return true;
+         return account != null && !string.IsNullOrEmpty(account.Username) && !string.IsNullOrEmpty(account.Password);
       }
    }
 }

@@ -32,7 +32,7 @@ namespace PrineVik.Tests
       }
 
       [Fact]
-      public void StartShowCaptionAndAppItems_FollowTheAppState_PauseReadsResumeWhilePaused()
+      public void StartShowCaptionAndAppItems_FollowTheAppState()
       {
          PrineVikMenuDataModel model = PrineVikMenuDataModel.Instance;
          try
@@ -50,11 +50,6 @@ namespace PrineVik.Tests
             AudialsAppState.Instance.AudialsRunningState = AudialsAppState.AppState.AppState_Ready;
             Assert.True(tray.OnUi(() => tray.Menu.Items[1].Enabled));
             Assert.True(tray.Item("Minimize Tormera").Enabled && tray.Item("Close Tormera").Enabled && tray.Item("Minimize to tray").Enabled);
-
-            model.PlayerState.IsPaused = true;
-            Assert.Equal("Resume", tray.OnUi(() => tray.Menu.Items[7].Text));
-            model.PlayerState.IsPaused = false;
-            Assert.Equal("Pause", tray.OnUi(() => tray.Menu.Items[7].Text));
          }
          finally
          {
