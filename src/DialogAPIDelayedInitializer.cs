@@ -191,7 +191,8 @@ namespace PrineVik
       }
       /// <summary>
       /// Called on the UI thread from WM_DESTROY, FormClosing and ThreadExit, so it can run more
-      /// than once. Aborting requests first keeps Join from waiting on a pending server call.
+      /// than once. Aborting requests first keeps Join from waiting on a pending server call, and
+      /// messages are handled while waiting, so a call the thread makes on the UI thread can end.
       /// </summary>
       private void StopBackgroundThread()
       {
@@ -202,7 +203,8 @@ namespace PrineVik
 
          if (backgroundThread != null)
          {
-            backgroundThread.Join();
+            while (!backgroundThread.Join(100))
+               Application.DoEvents();
          }
       }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using BelsaTra.Utils;
 using Dialog_API;
 using ManagedConfig;
 using ManagedInterfaces;
@@ -178,6 +179,30 @@ namespace PrineVik.Tests
          Helpers.WaitFor(() => Reports() > reports, "the licence-change poll", 6000);
          Assert.Contains("ciReason_LicenseChange", File.ReadAllLines(reportLog).Last());
          Assert.Equal(120000, Private<int>("nextPollingInterval"));
+      }
+
+      [Fact]
+      public void Stop_OnTheUiThreadWhileALicenceChangeRunsTheSetup_LetsTheSetupFinishAndEnds()
+      {
+         DialogAPIDelayedInitializer other = new DialogAPIDelayedInitializer();
+         ManualResetEvent gate = new ManualResetEvent(false);
+         ManualResetEvent stopped = new ManualResetEvent(false);
+         // the UI thread is busy until the setup has begun, then the tray closes there
+         UIDispatcher.BeginInvoke(() => { gate.WaitOne(); other.Uninitialize(); stopped.Set(); });
+         other.Initialize(Program.mainForm);
+         other.OnTormeraLicenseChanged();
+         Helpers.WaitFor(() => Helpers.Field<bool>(other, "wasDialogAPICalled"), "the setup to begin");
+         gate.Set();
+         try
+         {
+            Assert.True(stopped.WaitOne(15000), "closing waited for the setup, and the setup for the UI thread");
+            Assert.True(Helpers.Field<bool>(other, "dialogAPIInitialized"));
+         }
+         finally
+         {
+            if (!stopped.WaitOne(0))
+               Helpers.Field<Thread>(other, "backgroundThread").Abort();
+         }
       }
 
       [Fact]
