@@ -99,12 +99,17 @@ namespace PrineVik
 			}
 
 			// Rebuilds the icon only when the chosen resource changes, scaled to the system
-			// small-icon size.
+			// small-icon size; the resource and the scaled icon shown before are released.
 			if (appIcon != lastUsedAppIcon)
 			{
+				Icon lastScaledIcon = notifyIcon.Icon;
+				if (lastUsedAppIcon != null)
+					lastUsedAppIcon.Dispose();
 				lastUsedAppIcon = appIcon;
 				notifyIcon.Icon = new Icon(lastUsedAppIcon, 
 				User32.GetSystemMetrics(SM_CXSMICON), User32.GetSystemMetrics(SM_CYSMICON));
+				if (lastScaledIcon != null)
+					lastScaledIcon.Dispose();
 			}
 		}
 

@@ -387,6 +387,11 @@ namespace PrineVik
                         // Unhooks the handler with a new delegate instance; delegate equality by
                         // target and method makes this match the one added.
                         item.Click -= new EventHandler(ServerMenuItem_Click);
+                        // A bold item has a font of its own (see below), released with the item.
+                        Font itemFont = item.Font;
+                        item.Dispose();
+                        if (itemFont.Bold)
+                            itemFont.Dispose();
                     }
 
                     listServerMenuItems.Clear();
