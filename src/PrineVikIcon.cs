@@ -26,6 +26,7 @@ namespace PrineVik
 
 		private NotifyIcon notifyIcon = null;
 		private System.Timers.Timer mouseClickTimer = null;
+		private readonly object mouseClickTimerLock = new object();
 		private Icon lastUsedAppIcon = null;
 
 		private string actionSource = null;
@@ -193,23 +194,29 @@ namespace PrineVik
 		/// </summary>
 		private void StartMouseClickTimer()
 		{
-			if (mouseClickTimer == null)
+			lock (mouseClickTimerLock)
 			{
-				mouseClickTimer = new System.Timers.Timer();
-				mouseClickTimer.Interval = MOUSE_CLICK_INTERVAL;
-				mouseClickTimer.Elapsed += new ElapsedEventHandler(mouseClickTimer_Elapsed);
-			}
+				if (mouseClickTimer == null)
+				{
+					mouseClickTimer = new System.Timers.Timer();
+					mouseClickTimer.Interval = MOUSE_CLICK_INTERVAL;
+					mouseClickTimer.Elapsed += new ElapsedEventHandler(mouseClickTimer_Elapsed);
+				}
 
-			mouseClickTimer.Start();
+				mouseClickTimer.Start();
+			}
 		}
 
 		private void StopMouseClickTimer()
 		{
-			if (mouseClickTimer != null)
+			lock (mouseClickTimerLock)
 			{
-				mouseClickTimer.Stop();
-				mouseClickTimer.Dispose();
-				mouseClickTimer = null;
+				if (mouseClickTimer != null)
+				{
+					mouseClickTimer.Stop();
+					mouseClickTimer.Dispose();
+					mouseClickTimer = null;
+				}
 			}
 		}
 
