@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 
 using AudialsComponents;
+using BelsaTra.Utils;
 
 namespace PrineVik
 {
@@ -94,9 +95,13 @@ namespace PrineVik
 			}
 		}
 
+		/// <summary>
+		/// Exited comes on a pool thread; the state is changed on the UI thread, where the messages
+		/// of the main application change it too.
+		/// </summary>
 		void audialsProcess_Exited(object sender, EventArgs e)
 		{
-			AudialsRunningState = AppState.AppState_NotRunning;
+			UIDispatcher.BeginInvoke(() => AudialsRunningState = AppState.AppState_NotRunning);
 		}
 
 
