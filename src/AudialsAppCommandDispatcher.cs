@@ -101,12 +101,12 @@ namespace PrineVik
 			byte[] paramArray = new byte[playerStateSize];
 			Marshal.Copy(commandParams, paramArray, 0, playerStateSize);
 
-			PrineVikMenuDataModel.Instance.PlayerState.PlayEnabled = paramArray[0] != (byte) 0;
-			PrineVikMenuDataModel.Instance.PlayerState.StopEnabled = paramArray[1] != (byte) 0;
-			PrineVikMenuDataModel.Instance.PlayerState.PauseEnabled = paramArray[2] != (byte) 0;
-			PrineVikMenuDataModel.Instance.PlayerState.NextEnabled = paramArray[3] != (byte) 0;
-			PrineVikMenuDataModel.Instance.PlayerState.PreviousEnabled = paramArray[4] != (byte) 0;
-			PrineVikMenuDataModel.Instance.PlayerState.IsPaused = paramArray[5] != (byte) 0;
+			PrineVikMenuDataModel.Instance.PlayerState.PlayEnabled = paramArray[0] != 0;
+			PrineVikMenuDataModel.Instance.PlayerState.StopEnabled = paramArray[1] != 0;
+			PrineVikMenuDataModel.Instance.PlayerState.PauseEnabled = paramArray[2] != 0;
+			PrineVikMenuDataModel.Instance.PlayerState.NextEnabled = paramArray[3] != 0;
+			PrineVikMenuDataModel.Instance.PlayerState.PreviousEnabled = paramArray[4] != 0;
+			PrineVikMenuDataModel.Instance.PlayerState.IsPaused = paramArray[5] != 0;
 		}
 
 		/// <summary>

@@ -426,7 +426,7 @@ namespace PrineVik
       /// </summary>
       private void ConfigKeysHaveChange(object sender, EventArgs args)
       {
-         UIDispatcher.BeginInvoke(new System.Action(() => ConfigKeysHaveChangeImpl(args as ConfigChangeEventArgs)));
+         UIDispatcher.BeginInvoke(() => ConfigKeysHaveChangeImpl(args as ConfigChangeEventArgs));
       }
 
       private void ConfigKeysHaveChangeImpl(ConfigChangeEventArgs arg)

@@ -92,7 +92,7 @@ namespace PrineVik
 
                   // dwData is pointer-sized; it is narrowed to int and then reinterpreted as uint
                   // to get the command id.
-                  if (commandDispatcher.DispatchCommand((uint)(int)((IntPtr)cds.dwData), cds.cbData, cds.lpData))
+                  if (commandDispatcher.DispatchCommand((uint)(int)cds.dwData, cds.cbData, cds.lpData))
                   {
                      message.Result = new IntPtr(1);
                      return;
