@@ -115,8 +115,7 @@ namespace PrineVik
 		/// </summary>
 		private void OnStopAllAvailable(int commandParamSize, IntPtr commandParams)
 		{
-			bool stopAllAvailable = (commandParamSize != 0);
-			PrineVikMenuDataModel.Instance.StopAllAvailable = stopAllAvailable;
+			PrineVikMenuDataModel.Instance.StopAllAvailable = commandParamSize != 0;
 		}
 
 		private void OnInitiatingStartup()

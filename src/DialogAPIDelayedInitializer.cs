@@ -347,15 +347,12 @@ namespace PrineVik
       /// </summary>
       private string GetKernelHash()
       {
-         string hash = null;
          string mainPath = PrineVikUtils.GetMainModuleFileName();
          if(string.IsNullOrEmpty(mainPath))
             return "";
-         string FilePath = Path.Combine(Path.GetDirectoryName(mainPath), "TormeraKernel.dll");
+         string filePath = Path.Combine(Path.GetDirectoryName(mainPath), "TormeraKernel.dll");
 
-         hash = GenUtils.GetFileHash(FilePath);
-
-         return hash;
+         return GenUtils.GetFileHash(filePath);
       }
 
       private void SystemEvents_PowerModeChanged(object sender, PowerModeChangedEventArgs e)
@@ -411,9 +408,7 @@ namespace PrineVik
       public void CallDialogAPIIfItWasNotCalledYet()
       {
          // allow only once call Dialog API
-         bool callDlgAPI = performOneTimeInitialization();
-
-         if (callDlgAPI)
+         if (performOneTimeInitialization())
          {
             if (!InternetStatus.Instance.NoInternetAvailable)
                // do normal pool after request a trial mode

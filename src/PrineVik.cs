@@ -309,12 +309,10 @@ namespace PrineVik
       /// </summary>
       private static void ReadDpi(System.Windows.Forms.Form form)
       {
-         float dpiX;
          Graphics graphics = mainForm.CreateGraphics();
          try
          {
-            dpiX = graphics.DpiX;
-            GUIUtils.sysDPI = (double)dpiX / 96d;
+            GUIUtils.sysDPI = graphics.DpiX / 96d;
          }
          finally
          {

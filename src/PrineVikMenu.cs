@@ -408,8 +408,7 @@ namespace PrineVik
                         if (menuItem.IsBold)
                         {
                             // A new bold Font derived from the item's current font replaces it.
-                            System.Drawing.Font newFont = new Font(newItem.Font, FontStyle.Bold);
-                            newItem.Font = newFont;
+                            newItem.Font = new Font(newItem.Font, FontStyle.Bold);
                         }
                         newItem.Click += new EventHandler(ServerMenuItem_Click);
                         // Items without an action id get no Tag, and ServerMenuItem_Click then
