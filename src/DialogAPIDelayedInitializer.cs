@@ -101,24 +101,24 @@ namespace PrineVik
       /// </summary>
       private void backgroundThreadRun()
       {
-         WaitHandle[] stopEvents = new WaitHandle[] { stopEvent, forcePollingEvent };
+         WaitHandle[] waitEvents = new WaitHandle[] { stopEvent, forcePollingEvent };
          // A licence change or resume during the first minute ends the delay early; only a stop
          // returns before any initialization.
-         if (WaitHandle.WaitAny(stopEvents, DELAYED_INITIALIZATION_INTERVAL) == 0)
+         if (WaitHandle.WaitAny(waitEvents, DELAYED_INITIALIZATION_INTERVAL) == 0)
             return;
 
          performOneTimeInitialization();
 
          while (true)
          {
-            int stopRes = WaitHandle.WaitAny(stopEvents, nextPollingInterval);
+            int waitResult = WaitHandle.WaitAny(waitEvents, nextPollingInterval);
 
-            if (0 == stopRes)
+            if (0 == waitResult)
             {
                Logger.Instance().PrineVikLog(LogLevels.L_DEVEL, "Background thread stopped");
                break;
             }
-            else if (1 == stopRes)
+            else if (1 == waitResult)
             {
                Logger.Instance().PrineVikLog(LogLevels.L_DEVEL, "Force Polling");
                // Gives the event that signalled the forced poll a moment to settle before the
@@ -248,12 +248,12 @@ namespace PrineVik
 
                SystemEvents.PowerModeChanged += SystemEvents_PowerModeChanged;
 
-               string iiResolution = string.Format("{0}x{1}", Screen.PrimaryScreen.Bounds.Width, Screen.PrimaryScreen.Bounds.Height);
+               string resolution = string.Format("{0}x{1}", Screen.PrimaryScreen.Bounds.Width, Screen.PrimaryScreen.Bounds.Height);
 
                // Needs the licence manager, session and dialog launcher set above, so it must stay
                // last in this block.
                DialogAPI.Instance.InitializeDialogAPI(0, PrineVikConfig.Instance.getTormeraConfig(),
-                  licenseManager, PrineVikUtils.IsWin64(Process.GetCurrentProcess()), iiResolution, GetKernelHash(), dialogLauncher);
+                  licenseManager, PrineVikUtils.IsWin64(Process.GetCurrentProcess()), resolution, GetKernelHash(), dialogLauncher);
 
                areInitedComponentsNotRequiringInternet = true;
             }
